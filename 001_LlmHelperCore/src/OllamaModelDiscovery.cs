@@ -19,7 +19,7 @@ public sealed class OllamaModelDiscovery
     public async Task<IReadOnlyList<string>> ListModelsAsync(string baseUrl, CancellationToken ct = default)
     {
         var normalized = baseUrl.TrimEnd('/');
-        var client = _httpClientFactory.CreateClient(nameof(ProviderCatalog.Ollama));
+        var client = _httpClientFactory.CreateClient(nameof(LlmProvider.Ollama));
         client.Timeout = TimeSpan.FromSeconds(15);
 
         var response = await client.GetFromJsonAsync<TagsResponse>(normalized + "/api/tags", ct);
@@ -37,7 +37,7 @@ public sealed class OllamaModelDiscovery
     public async Task<IReadOnlySet<string>> GetCapabilitiesAsync(string baseUrl, string modelName, CancellationToken ct = default)
     {
         var normalized = baseUrl.TrimEnd('/');
-        var client = _httpClientFactory.CreateClient(nameof(ProviderCatalog.Ollama));
+        var client = _httpClientFactory.CreateClient(nameof(LlmProvider.Ollama));
         client.Timeout = TimeSpan.FromSeconds(30);
 
         using var response = await client.PostAsJsonAsync(

@@ -96,7 +96,7 @@ public static class CastResolver
                 Provider: provider,
                 Model: model ?? string.Empty,
                 Voice: voice,
-                Input: segment.Text,
+                Text: segment.Text,
                 Style: segment.Get("style") ?? member.Style,
                 Speed: segment.GetDouble("speed") ?? member.Speed,
                 Language: segment.Get("lang") ?? settings.Language);

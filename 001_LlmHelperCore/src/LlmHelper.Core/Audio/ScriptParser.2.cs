@@ -81,15 +81,15 @@ public static class ScriptParser
         }
 
         var kind = directives.ContainsKey("file") ? SegmentKind.File
-            : directives.ContainsKey("silence") ? SegmentKind.Silence : SegmentKind.Speak;
+            : directives.ContainsKey("silence") ? SegmentKind.Pause : SegmentKind.Dialogue;
         if (kind == SegmentKind.File && directives.ContainsKey("silence"))
             errors.Add($"Line {block[first].Number}: a segment can't be both file= and silence=.");
-        if (kind != SegmentKind.Speak && text.Length > 0)
+        if (kind != SegmentKind.Dialogue && text.Length > 0)
         {
             warnings.Add($"Line {block[first].Number}: text after a {(kind == SegmentKind.File ? "file" : "silence")} directive is ignored.");
             text = string.Empty;
         }
-        if (kind == SegmentKind.Speak && text.Length == 0)
+        if (kind == SegmentKind.Dialogue && text.Length == 0)
             errors.Add($"Line {block[first].Number}: segment has no text to speak.");
 
         ValidateNumbers(directives, block[first].Number, errors);

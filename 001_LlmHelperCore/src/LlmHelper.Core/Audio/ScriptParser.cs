@@ -6,7 +6,8 @@ namespace LlmHelper.Core.Audio;
 public enum SegmentKind
 {
     Dialogue,
-    Pause
+    Pause,
+    File
 }
 
 /// <summary>

@@ -1,3 +1,4 @@
+using LlmHelper.Core.ProviderLlmService.Abstractions;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
