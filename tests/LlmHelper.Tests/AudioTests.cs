@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text;
 using LlmHelper.Core.Audio;
 using LlmHelper.Core.Audio.Providers;
@@ -114,6 +115,63 @@ public class AudioTests
         Assert.Equal(("en-US-AvaNeural", "Ava", "en-US", "Female"), (voices[0].Id, voices[0].DisplayName, voices[0].Language, voices[0].Gender));
         Assert.Equal(["cheerful"], voices[0].Styles);
         Assert.Equal(("de-DE-KatjaNeural", "de-DE-KatjaNeural", 0), (voices[1].Id, voices[1].DisplayName, voices[1].Styles.Count));
+    }
+
+    [Fact]
+    public async Task Azure_SynthesizesThroughTheRegionsEndpoint_AndListsVoices()
+    {
+        var server = new FakeServer((request, _) => request.Method == HttpMethod.Post
+            ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent([1, 0, 2, 0]) }
+            : FakeServer.Json("""[{"ShortName":"en-US-AvaNeural","Locale":"en-US"}]"""));
+        var azure = new AzureTtsProvider(new HttpClient(server), _ => Task.FromResult<AzureSpeechCredentials?>(new("key-1", "westeurope")));
+        var request = new TtsRequest("azure", "", "en-US-AvaNeural", "Hello", null, null, "en-US");
+
+        var result = await azure.SynthesizeAsync(request, CancellationToken.None);
+
+        Assert.Equal([1, 0, 2, 0], result.Audio);
+        Assert.Equal((TtsAudioFormat.Pcm16, 24000), (result.Format, result.SampleRate));
+        Assert.Equal("https://westeurope.tts.speech.microsoft.com/cognitiveservices/v1", server.Last.RequestUri!.ToString());
+        Assert.Equal(["key-1"], server.Last.Headers.GetValues("Ocp-Apim-Subscription-Key"));
+        Assert.Equal(["raw-24khz-16bit-mono-pcm"], server.Last.Headers.GetValues("X-Microsoft-OutputFormat"));
+        Assert.Equal(AzureTtsProvider.BuildSsml(request), server.LastBody.GetString());
+
+        var voices = await azure.ListVoicesAsync(null, CancellationToken.None);
+        Assert.Equal("en-US-AvaNeural", voices.Single().Id);
+        Assert.Equal("https://westeurope.tts.speech.microsoft.com/cognitiveservices/voices/list", server.Last.RequestUri!.ToString());
+    }
+
+    [Fact]
+    public async Task Azure_WithoutCredentials_RefusesBeforeCalling()
+    {
+        var server = new FakeServer((_, _) => throw new InvalidOperationException("no call expected"));
+        var azure = new AzureTtsProvider(new HttpClient(server), _ => Task.FromResult<AzureSpeechCredentials?>(null));
+
+        Assert.False(await azure.HasCredentialsAsync(CancellationToken.None));
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => azure.SynthesizeAsync(new TtsRequest("azure", "", "en-US-AvaNeural", "Hi", null, null, null), CancellationToken.None));
+        Assert.StartsWith("No Azure Speech key", error.Message);
+        Assert.Empty(server.Seen);
+    }
+
+    [Fact]
+    public async Task TtsHttp_RetriesRateLimitsAndServerErrors_AndExplainsAuthFailures()
+    {
+        var statuses = new Queue<HttpStatusCode>([HttpStatusCode.TooManyRequests, HttpStatusCode.BadGateway, HttpStatusCode.OK, HttpStatusCode.Unauthorized]);
+        var server = new FakeServer((_, _) =>
+        {
+            var response = new HttpResponseMessage(statuses.Dequeue()) { Content = new StringContent("audio") };
+            response.Headers.RetryAfter = new System.Net.Http.Headers.RetryConditionHeaderValue(TimeSpan.FromSeconds(7));
+            return response;
+        });
+        var waits = new List<TimeSpan>();
+        Task Delay(TimeSpan wait, CancellationToken _) { waits.Add(wait); return Task.CompletedTask; }
+        HttpRequestMessage Build() => new(HttpMethod.Get, "https://tts.test/");
+
+        Assert.Equal("audio"u8.ToArray(), await TtsHttp.SendWithRetryAsync(new HttpClient(server), Build, "Azure", CancellationToken.None, Delay));
+        Assert.Equal([TimeSpan.FromSeconds(7), TimeSpan.FromSeconds(7)], waits);
+
+        var error = await Assert.ThrowsAsync<HttpRequestException>(() => TtsHttp.SendWithRetryAsync(new HttpClient(server), Build, "Azure", CancellationToken.None, Delay));
+        Assert.Equal("Azure TTS failed: 401 Unauthorized (check the API key): audio", error.Message);
+        Assert.Equal(HttpStatusCode.Unauthorized, error.StatusCode);
     }
 
     [Fact]
