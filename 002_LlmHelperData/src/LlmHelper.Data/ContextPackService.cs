@@ -38,7 +38,8 @@ public sealed class ContextPackService : IContextPackService
 
     public (string? cachedPrefix, string querySuffix) SplitForCaching(string fullText)
     {
-        string text = (fullText ?? string.Empty).Replace("\r\n", "\n").Trim();
+        // Framed by line ends so a "=====" line at either end still counts as the delimiter.
+        string text = "\n" + (fullText ?? string.Empty).Replace("\r\n", "\n").Trim() + "\n";
 
         if (string.IsNullOrWhiteSpace(text))
         {
@@ -50,7 +51,7 @@ public sealed class ContextPackService : IContextPackService
         if (delimiterIndex < 0)
         {
             // No delimiter – entire text is just a suffix
-            return (null, text);
+            return (null, text.Trim());
         }
 
         string? prefix = text[..delimiterIndex].Trim();
