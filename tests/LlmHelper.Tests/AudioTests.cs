@@ -159,7 +159,8 @@ public class AudioTests
         var server = new FakeServer((_, _) =>
         {
             var response = new HttpResponseMessage(statuses.Dequeue()) { Content = new StringContent("audio") };
-            response.Headers.RetryAfter = new System.Net.Http.Headers.RetryConditionHeaderValue(TimeSpan.FromSeconds(7));
+            if (response.StatusCode == HttpStatusCode.TooManyRequests)
+                response.Headers.RetryAfter = new System.Net.Http.Headers.RetryConditionHeaderValue(TimeSpan.FromSeconds(7));
             return response;
         });
         var waits = new List<TimeSpan>();
@@ -167,7 +168,7 @@ public class AudioTests
         HttpRequestMessage Build() => new(HttpMethod.Get, "https://tts.test/");
 
         Assert.Equal("audio"u8.ToArray(), await TtsHttp.SendWithRetryAsync(new HttpClient(server), Build, "Azure", CancellationToken.None, Delay));
-        Assert.Equal([TimeSpan.FromSeconds(7), TimeSpan.FromSeconds(7)], waits);
+        Assert.Equal([TimeSpan.FromSeconds(7), TimeSpan.FromSeconds(4)], waits); // Retry-After, then the second attempt's backoff
 
         var error = await Assert.ThrowsAsync<HttpRequestException>(() => TtsHttp.SendWithRetryAsync(new HttpClient(server), Build, "Azure", CancellationToken.None, Delay));
         Assert.Equal("Azure TTS failed: 401 Unauthorized (check the API key): audio", error.Message);
