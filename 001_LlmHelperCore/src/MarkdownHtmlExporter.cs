@@ -21,8 +21,10 @@ public static class MarkdownHtmlExporter
     // Advanced extensions = GFM essentials (tables, task lists, strikethrough) plus smart punctuation,
     // footnotes, definition lists, emoji and autolinks. No syntax *highlighting* pipeline is used, so
     // code blocks are emitted as plain escaped <code class="language-x"> — no extra dependency.
+    // Raw HTML in the markdown is escaped as text, so nothing in it runs when the page is opened.
     private static readonly MarkdownPipeline Pipeline = new MarkdownPipelineBuilder()
         .UseAdvancedExtensions()
+        .DisableHtml()
         .Build();
 
     private static readonly Regex ImgTag = new(
@@ -37,6 +39,11 @@ public static class MarkdownHtmlExporter
     private static readonly Regex FirstH1 = new(
         @"^\s{0,3}#\s+(?<title>.+?)\s*#*\s*$",
         RegexOptions.Multiline | RegexOptions.Compiled);
+
+    // A fenced code block, to its closing fence or the end of the text; a "# " line inside it is code.
+    private static readonly Regex FencedCode = new(
+        @"^[ ]{0,3}(?<fence>`{3,}|~{3,}).*?(^[ ]{0,3}\k<fence>|\z)",
+        RegexOptions.Multiline | RegexOptions.Singleline | RegexOptions.Compiled);
 
     private static readonly Dictionary<string, string> MimeByExtension = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -133,7 +140,7 @@ public static class MarkdownHtmlExporter
     /// <summary>The first H1's text, or null.</summary>
     public static string? ExtractTitle(string markdown)
     {
-        var match = FirstH1.Match(markdown ?? string.Empty);
+        var match = FirstH1.Match(FencedCode.Replace(markdown ?? string.Empty, string.Empty));
         if (!match.Success)
         {
             return null;

@@ -35,7 +35,7 @@ public class CoreTests
         byte[] png = [0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 0, 0];
         await File.WriteAllBytesAsync(Path.Combine(dir, "chart"), png); // no extension: typed by its signature
         await File.WriteAllTextAsync(Path.Combine(dir, "notes.md"),
-            "Intro\n\n# The **Q3** [plan](#p)\n\n![c](chart) ![c again](chart) ![gone](missing.png)\n\n| a | b |\n|---|---|\n| 1 | 2 |\n");
+            "Intro <b>raw</b>\n\n# The **Q3** [plan](#p)\n\n![c](chart) ![c again](chart) ![gone](missing.png)\n\n| a | b |\n|---|---|\n| 1 | 2 |\n");
 
         var output = Path.Combine(dir, "out", "notes.html");
         var result = await MarkdownHtmlExporter.ConvertFileAsync(Path.Combine(dir, "notes.md"), output);
@@ -44,6 +44,7 @@ public class CoreTests
         Assert.Equal(result.Html, html);
         Assert.Contains("<title>The Q3 plan</title>", html);
         Assert.Contains("<table>", html);
+        Assert.Contains("Intro &lt;b&gt;raw&lt;/b&gt;", html);
         Assert.Contains("<style>", html);
         Assert.Equal(2, html.Split("src=\"data:image/png;base64," + Convert.ToBase64String(png)).Length - 1);
         Assert.Contains("src=\"missing.png\"", html);
