@@ -360,10 +360,19 @@ public class PerplexityLlmService : IProviderLlmService
     {
         var timeout = options?.TimeoutOverride ?? DefaultTimeout;
 
+        // Earlier turns go first, then the new prompt.
+        var messages = new List<object>();
+        foreach (var turn in options?.History ?? [])
+        {
+            messages.Add(new { role = turn.Role == ChatRole.Assistant ? "assistant" : "user", content = turn.Content });
+        }
+
+        messages.Add(new { role = "user", content = prompt });
+
         var requestBody = new Dictionary<string, object?>
         {
             { "model", model.ProviderModelId },
-            { "messages", new object[] { new { role = "user", content = prompt } } }
+            { "messages", messages }
         };
 
         if (!string.IsNullOrEmpty(model.SearchContextSize))
