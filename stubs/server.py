@@ -154,6 +154,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
                 "usage": {"prompt_tokens": prompt_tokens, "completion_tokens": tokens(answer),
                           "total_tokens": prompt_tokens + tokens(answer)}})
         if path == "/v1/responses":
+            choice = request.get("tool_choice", "auto")
+            if choice not in ("none", "auto", "required") and not (isinstance(choice, dict) and "type" in choice):
+                return self.send(400, {"error": {"message": "Invalid value for 'tool_choice'.", "type": "invalid_request_error", "param": "tool_choice"}})
             job = "resp_" + uuid.uuid4().hex
             JOBS[job] = {"request": request, "polls": 0}
             return self.send(200, {"id": job, "object": "response", "status": "queued", "background": True,

@@ -78,7 +78,8 @@ public class ProviderServiceTests
         var job = await service.SendAsync(model, "Survey it");
         Assert.Equal((true, "resp_1", "queued"), (job.IsBackgroundJob, job.BackgroundJobId, job.BackgroundJobStatus));
         Assert.Equal("https://api.openai.com/v1/responses", server.Last.RequestUri!.ToString());
-        Assert.Equal((true, 900), (server.LastBody.GetProperty("background").GetBoolean(), server.LastBody.GetProperty("max_output_tokens").GetInt32()));
+        Assert.Equal((true, 900, "auto"), (server.LastBody.GetProperty("background").GetBoolean(), server.LastBody.GetProperty("max_output_tokens").GetInt32(),
+            server.LastBody.GetProperty("tool_choice").GetString()));
 
         var running = await service.GetBackgroundResponseAsync("resp_1");
         Assert.Equal((true, "in_progress", null), (running.IsBackgroundJob, running.BackgroundJobStatus, running.Content));
@@ -93,13 +94,13 @@ public class ProviderServiceTests
     {
         var server = new FakeServer((_, _) => Json("""{"choices":[{"message":{"content":"Sky is blue [1]."}}],"usage":{"prompt_tokens":5,"completion_tokens":6},"citations":["https://a"]}"""));
 
-        var result = await new PerplexityLlmService(server.Factory(), new Keys("pplx")).SendAsync(Sonar, "Why?", new LlmRequestOptions { SearchMode = "academic", DisableSearch = true });
+        var result = await new PerplexityLlmService(server.Factory(), new Keys("pplx")).SendAsync(Sonar, "Why?", new LlmRequestOptions { SearchMode = "academic", DisableSearch = true, History = [new ChatTurn(ChatRole.User, "Q1"), new ChatTurn(ChatRole.Assistant, "A1")] });
 
         var nl = Environment.NewLine;
         Assert.Equal($"Sky is blue [1].{nl}{nl}---{nl}**Sources:**{nl}1. https://a{nl}", result.Content);
         Assert.Equal(("""["https://a"]""", 5, 6), (result.CitationsJson, result.PromptTokens, result.CompletionTokens));
         Assert.Equal("https://api.perplexity.ai/chat/completions", server.Last.RequestUri!.ToString());
-        Assert.Equal("""{"model":"sonar","messages":[{"role":"user","content":"Why?"}],"search_mode":"academic","disable_search":true}""", Raw(server.LastBody));
+        Assert.Equal("""{"model":"sonar","messages":[{"role":"user","content":"Q1"},{"role":"assistant","content":"A1"},{"role":"user","content":"Why?"}],"search_mode":"academic","disable_search":true}""", Raw(server.LastBody));
     }
 
     [Fact]

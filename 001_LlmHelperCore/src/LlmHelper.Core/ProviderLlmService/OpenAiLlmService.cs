@@ -143,7 +143,7 @@ namespace LlmHelper.Core.ProviderLlmService
                     switch ((int)resp.StatusCode)
                     {
                         case 429 when options.ServiceTier == ServiceTier.Flex:
-                            if (options.FallbackToAutoOnFlex429)
+                            if (options.FallbackToAutoOnFlex429 && tier != "auto")
                             {
                                 tier = "auto";
                             }
@@ -271,7 +271,7 @@ namespace LlmHelper.Core.ProviderLlmService
             http.DefaultRequestHeaders.Authorization =
                 new AuthenticationHeaderValue("Bearer", apiKey);
 
-            var resp = await http.GetAsync($"responses/{externalJobId}");
+            using var resp = await http.GetAsync($"responses/{externalJobId}");
             resp.EnsureSuccessStatusCode();
 
             var json = await resp.Content.ReadAsStringAsync();
@@ -357,7 +357,7 @@ namespace LlmHelper.Core.ProviderLlmService
                 {
                     new { type = "web_search_preview" }
                 },
-                tool_choice = new { search_context_size = "auto" },
+                tool_choice = "auto",
 
                 max_output_tokens = model.MaxOutputTokens ?? model.DefaultMaxOutputTokens ?? 50000
             };
